@@ -109,11 +109,11 @@ namespace RegComPlus
         /// </summary>
         ~Package()
         {
-            if (null != m_cCatalog)
+            if (null != m_cCatalog && Marshal.IsComObject(m_cCatalog))
                 Marshal.ReleaseComObject(m_cCatalog);
             m_cCatalog = null;
 
-            if (null != m_cApplications)
+            if (null != m_cApplications && Marshal.IsComObject(m_cApplications))
                 Marshal.ReleaseComObject(m_cApplications);
             m_cApplications = null;
         }
@@ -165,7 +165,7 @@ namespace RegComPlus
             }
             finally
             {
-                if (null != Package)
+                if (null != Package && Marshal.IsComObject(Package))
                     Marshal.ReleaseComObject(Package);
                 Package = null;
             }
@@ -275,7 +275,7 @@ namespace RegComPlus
                         this.Components[Component.Name.ToString()].Configure(ref Component);
                     }
 
-                    if (null != Component)
+                    if (null != Component && Marshal.IsComObject(Component))
                         Marshal.ReleaseComObject(Component);
                     Component = null;
                 }
@@ -291,7 +291,7 @@ namespace RegComPlus
             }
             finally
             {
-                if (null != Components)
+                if (null != Components && Marshal.IsComObject(Components))
                     Marshal.ReleaseComObject(Components);
                 Components = null;
             }
@@ -309,7 +309,7 @@ namespace RegComPlus
             ICatalogObject Package = null;
             bool bReturn = GetPackage(Name, ref Package, ref Index);
 
-            if (null != Package)
+            if (null != Package && Marshal.IsComObject(Package))
                 Marshal.ReleaseComObject(Package);
             Package = null;
 
@@ -339,7 +339,7 @@ namespace RegComPlus
                     break;
                 }
 
-                if (null != Package)
+                if (null != Package && Marshal.IsComObject(Package))
                     Marshal.ReleaseComObject(Package);
                 Package = null;
             }
@@ -371,14 +371,14 @@ namespace RegComPlus
                     Exception ex = Marshal.GetExceptionForHR(ErrorCode);
                     arReturn[i] = Error.Name.ToString() + ": " + ex.Message;
 
-                    if (null != Error)
+                    if (null != Error && Marshal.IsComObject(Error))
                         Marshal.ReleaseComObject(Error);
                     Error = null;
                 }
             }
             finally
             {
-                if (null != Errors)
+                if (null != Errors && Marshal.IsComObject(Errors))
                     Marshal.ReleaseComObject(Errors);
                 Errors = null;
             }

@@ -63,10 +63,11 @@ namespace RegComPlus.Tests
 
             Assert.Contains("Component COMAdmin.COMAdminCatalog configured.\nPackage Orders installed.", Output);
             Assert.Contains("Package Shared installed.\nDeployment complete.", Output);
+            string[] Settings = { "Activation", "RunForever", "QueuingEnabled", "QueueListenerEnabled" };
             ICatalogObject Orders = Application("Orders");
-            Assert.Equal(new[] { "1", "1", "1", "1" }, new[] { "Activation", "RunForever", "QueuingEnabled", "QueueListenerEnabled" }.Select(n => Value(Orders, n)));
+            Assert.Equal(new[] { "1", "1", "1", "1" }, Settings.Select(n => Value(Orders, n)));
             ICatalogObject Shared = Application("Shared");
-            Assert.Equal(new[] { "0", "0", "0", "0" }, new[] { "Activation", "RunForever", "QueuingEnabled", "QueueListenerEnabled" }.Select(n => Value(Shared, n)));
+            Assert.Equal(new[] { "0", "0", "0", "0" }, Settings.Select(n => Value(Shared, n)));
             ICatalogObject Component = Components(Orders).Single();
             Assert.Equal(new[] { "4", "3", "0", "1", "Server=localhost" }, new[] { "Transaction", "Synchronization", "JustInTimeActivation", "ConstructionEnabled", "ConstructorString" }.Select(n => Value(Component, n)));
         }
@@ -200,7 +201,7 @@ namespace RegComPlus.Tests
                 Console.SetOut(Out);
                 Console.SetIn(In);
             }
-            return Writer.ToString().Replace("\r\n", "\n");
+            return Writer.ToString();
         }
 
         private static ICatalogCollection ApplicationCollection()

@@ -184,7 +184,8 @@ namespace RegComPlus
                     // Shutdown before install so running instances release the files being
                     // re-registered.
                     Package.Shutdown();
-                    Package.Install();
+                    if (!Package.Install())
+                        Return = false;
 
                     Package = null;
                 }

@@ -137,7 +137,7 @@ namespace RegComPlus
         /// Creates the application when no name matches, otherwise reconfigures the existing one in
         /// place.
         /// </summary>
-        public void Install()
+        public bool Install()
         {
             ICatalogObject Package = null;
 
@@ -158,10 +158,12 @@ namespace RegComPlus
                 ConfigureComponents(ref Package);
 
                 StatusChanged(this, "Package " + Name + " installed.");
+                return true;
             }
             catch (Exception ex)
             {
                 StatusChanged(this, "Error installing package " + Name + ", " + ex.Message);
+                return false;
             }
             finally
             {
@@ -360,8 +362,9 @@ namespace RegComPlus
                 Errors = (ICatalogCollection)m_cCatalog.GetCollection("ErrorInfo");
                 Errors.Populate();
 
-                // Initialize to number or errors returned.
-                arReturn = new string[Errors.Count];
+                // Initialize to number of errors returned; none gives null, so callers fall back to
+                // the exception's message.
+                arReturn = 0 < Errors.Count ? new string[Errors.Count] : null;
 
                 for (i = 0; i < Errors.Count; i++)
                 {

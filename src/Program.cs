@@ -32,12 +32,13 @@ namespace RegComPlus
                     if (0 == sCommand.Trim().Length)
                         continue;
 
-                    // Splits on single spaces and uses only the first two parts: "a.dll Pkg" gives
+                    // Splits on runs of spaces and uses only the first two parts: "a.dll Pkg" gives
                     // dll a.dll and package Pkg, and any further words are dropped, so paths or
                     // names with spaces cannot be given interactively.
+                    sCommand = sCommand.Trim();
                     if (sCommand.IndexOf(" ") > 0)
                     {
-                        string[] ar = sCommand.Split(' ');
+                        string[] ar = sCommand.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         Deploy(ar[0], ar[1]);
                     }
                     else

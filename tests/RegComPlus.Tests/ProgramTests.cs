@@ -140,6 +140,7 @@ namespace RegComPlus.Tests
             Assert.Contains("Error installing package Missing, Failed adding " + MissingFile + "\n" + MissingFile + ": ", Output);
             Assert.Contains("Error installing package Bad, Failed adding " + BadFile + "\n" + BadFile + ": ", Output);
             Assert.All(Applications(), a => Assert.Empty(Components(a)));
+            Assert.DoesNotContain("Deployment complete.", Output);
         }
 
         [Fact]

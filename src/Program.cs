@@ -76,7 +76,7 @@ namespace RegComPlus
             string Path = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Escaping keeps quotes and angle brackets in either name from breaking the generated
             // XML.
-            string Xml = string.Format("<package name='{0}'><files>\u003Cfile name='{1}'/></files></package>", System.Security.SecurityElement.Escape(PackageName), System.Security.SecurityElement.Escape(DllName));
+            string Xml = string.Format("<package name='{0}'><files><file name='{1}'/></files></package>", System.Security.SecurityElement.Escape(PackageName), System.Security.SecurityElement.Escape(DllName));
 
             DeployByXml(Path, Xml);
         }

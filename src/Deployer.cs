@@ -55,7 +55,7 @@ namespace RegComPlus
                 return DefaultValue;
 
             // An empty attribute is treated as missing and gets the default.
-            string Value = Attribute.Value.Length > 0 ? (string)Attribute.Value : DefaultValue;
+            string Value = Attribute.Value.Length > 0 ? Attribute.Value : DefaultValue;
 
             Attribute = null;
             return Value;

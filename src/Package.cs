@@ -267,7 +267,6 @@ namespace RegComPlus
 
                 for (i = 0; i < Components.Count; i++)
                 {
-                    RegComPlus.Component Current = new RegComPlus.Component();
                     Component = (ICatalogObject)Components[i];
 
                     // The match is on the catalog object's Name, and the dictionary key must match
